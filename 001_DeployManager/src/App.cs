@@ -1,0 +1,99 @@
+using System;
+using System.Linq;
+using System.Text;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Ink;
+using System.Windows.Media.Animation;
+using System.Reflection;
+using DeployManager.Views;
+using Cyvoto.CertManager;
+using System.Security.Principal;
+using DeployManager.ViewModels;
+
+namespace DeployManager
+{
+    /// <summary>
+    /// Interaction logic for App.xaml
+    /// </summary>
+    public partial class App : Application
+    {
+
+        private void OnStartup(object sender, StartupEventArgs e)
+        {
+            // The crash handler is attached before any window is created so startup failures are
+            // also shown.
+            CrashTrap();
+
+            MainView view = new MainView() { DataContext = new MainViewModel() };
+            view.Show();
+        }
+
+        private void CrashTrap()
+        {
+            AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(CurrentDomain_UnhandledException);
+        }
+
+        /// <summary>
+        /// Runs on whichever thread threw; the dialog shows version, OS, time and the full chain of
+        /// inner exceptions.
+        /// </summary>
+        private void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e)
+        {
+            StringBuilder sb = new StringBuilder();
+            string version = GetVersion();
+            sb.Append("DeployManager version: " + version + "\r\n");
+
+            string OsInfo = GetOSInfo();
+            sb.Append(OsInfo + "\r\n");
+            DateTime when = DateTime.Now;
+
+            sb.Append("Error occurred: " + when.ToLongDateString() + " at " + when.ToShortTimeString() + "\r\n");
+            sb.Append("\r\n");
+
+            // Non-Exception objects contribute no text to the report.
+            string description = (e.ExceptionObject != null) ? e.ExceptionObject.ToString() : String.Empty;
+            Exception ex = e.ExceptionObject as Exception;
+            if (ex != null)
+            {
+                string message = ex.Message;
+                sb.Append(ex.ToString());
+                while (ex.InnerException != null)
+                {
+                    sb.Append("\r\n\r\nInner:\r\n");
+                    ex = ex.InnerException;
+                    sb.Append(ex.ToString());
+                }
+            }
+
+            string error = sb.ToString();
+
+            FatalError dlg = new FatalError();
+            FatalErrorViewModel fatalErrorViewModel = new FatalErrorViewModel(dlg);
+            fatalErrorViewModel.ErrorInfo = error;
+            dlg.DataContext = fatalErrorViewModel;
+            dlg.ShowDialog();
+        }
+
+        private string GetOSInfo()
+        {
+            return System.Environment.OSVersion.ToString();
+        }
+
+        internal static string GetVersion()
+        {
+            Assembly assem = Assembly.GetExecutingAssembly();
+            System.Reflection.AssemblyName assemName = assem.GetName();
+            string version = assemName.Version.ToString();
+            string v = version;
+            // A specific build number gets a release label appended; others show the bare version.
+            switch (v)
+            {
+                case "1.0.0.108":
+                    return version + " [alpha 8]";
+                default:
+                    return version;
+            }
+        }
+    }
+}

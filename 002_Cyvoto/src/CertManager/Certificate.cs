@@ -30,9 +30,10 @@ namespace Cyvoto.CertManager
             store.Open(OpenFlags.ReadOnly);
             try
             {
-                // The collection is returned after the store is closed; the caller owns these
-                // certificates and can release them with DisposeCertificates.
-                collection = store.Certificates;
+                // The collection is returned after the store is closed, so it is a copy that
+                // closing does not empty; the caller owns these certificates and can release them
+                // with DisposeCertificates.
+                collection = new X509Certificate2Collection(store.Certificates);
                 return collection;
             }
             finally
@@ -71,6 +72,7 @@ namespace Cyvoto.CertManager
         {
             X509Store store = new X509Store(name, location);
             X509Certificate2Collection collection = null;
+            X509Certificate2 found = null;
             store.Open(OpenFlags.ReadOnly);
             try
             {
@@ -89,19 +91,22 @@ namespace Cyvoto.CertManager
                 }
                 else
                 {
-                    return results[0];
+                    found = results[0];
+                    return found;
                 }
             }
             finally
             {
-                // Every certificate enumerated from the store is reset, including the one being
-                // returned, so the caller receives an object whose handle has already been
-                // released.
+                // Every certificate enumerated from the store is reset but the one being
+                // returned, which may be the same object and stays usable for the caller.
                 if (collection != null)
                 {
                     foreach (X509Certificate2 certificate in collection)
                     {
-                        certificate.Reset();
+                        if (!ReferenceEquals(certificate, found))
+                        {
+                            certificate.Reset();
+                        }
                     }
                 }
                 store.Close();

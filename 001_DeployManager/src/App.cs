@@ -9,6 +9,8 @@ using System.Reflection;
 using DeployManager.Views;
 using Cyvoto.CertManager;
 using System.Security.Principal;
+using System.Threading.Tasks;
+using DeployManager.Helpers;
 using DeployManager.ViewModels;
 
 namespace DeployManager
@@ -24,6 +26,16 @@ namespace DeployManager
             // The crash handler is attached before any window is created so startup failures are
             // also shown.
             CrashTrap();
+
+            // "server" is the elevated helper started by Elevation: it shows no window and ends
+            // with its parent. It serves on a pool thread, since WCF would post every call to
+            // this dispatcher, which is blocked while the helper runs.
+            if (e.Args.Length > 0 && e.Args[0] == "server")
+            {
+                Task.Run(() => ServerMode.Run()).Wait();
+                Shutdown();
+                return;
+            }
 
             MainView view = new MainView() { DataContext = new MainViewModel() };
             view.Show();

@@ -48,9 +48,9 @@ namespace DeployManager.ViewModels
         }
 
         /// <summary>
-        /// Replaces Roots with new trees and raises no change for Roots, so views bound to the old
-        /// collection are not told about it. The first store is selected so that SelectedStore is
-        /// never null after a load.
+        /// Replaces Roots with new trees and raises the change for Roots, so views bound to it show
+        /// the new stores. The first store is selected so that SelectedStore is never null after a
+        /// load.
         /// </summary>
         public void LoadData()
         {
@@ -63,6 +63,7 @@ namespace DeployManager.ViewModels
             Roots.Add(new RootTreeViewModel(this, StoreName.TrustedPublisher));
             Roots.Add(new RootTreeViewModel(this, StoreName.AddressBook));
             Roots.Add(new RootTreeViewModel(this, StoreName.Disallowed));
+            OnPropertyChanged("Roots");
 
             foreach (var root in Roots)
             {

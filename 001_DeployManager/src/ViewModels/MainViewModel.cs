@@ -1,7 +1,9 @@
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Windows;
+using System.Windows.Input;
 using DeployManager.Commands;
+using DeployManager.Views;
 
 namespace DeployManager.ViewModels
 {
@@ -9,6 +11,7 @@ namespace DeployManager.ViewModels
     {
         #region public properties
         public ObservableCollection<CertificatesViewModel> Certificates { get; private set; }
+        public ICommand About { get; private set; }
         #endregion
 
         #region tabviewmodel
@@ -22,12 +25,14 @@ namespace DeployManager.ViewModels
         public MainViewModel()
         {
             Certificates = new ObservableCollection<CertificatesViewModel>();
-            Certificates.Add(new CertificatesViewModel(System.Security.Cryptography.X509Certificates.StoreLocation.LocalMachine));
-            Certificates.Add(new CertificatesViewModel(System.Security.Cryptography.X509Certificates.StoreLocation.CurrentUser));
+            Certificates.Add(new CertificatesViewModel("Local Machine", System.Security.Cryptography.X509Certificates.StoreLocation.LocalMachine));
+            Certificates.Add(new CertificatesViewModel("Current User", System.Security.Cryptography.X509Certificates.StoreLocation.CurrentUser));
 
             this._tabs = new ObservableCollection<TabViewModelBase>();
             this._tabs.Add(new CertificateHostViewModel(this, this.Certificates[0]));
             this._tabs.Add(new CertificateHostViewModel(this, this.Certificates[1]));
+
+            About = new DelegateCommand(() => new About { Owner = Application.Current.MainWindow }.ShowDialog());
         }
 
         public IList<TabViewModelBase> Tabs

@@ -9,7 +9,7 @@ using System.Windows.Threading;
 using DeployManager.Commands;
 using DeployManager.Helpers;
 using Cyvoto.CertManager;
-using Cyvoto.CertManager.UsersAndGroupsInterop;
+using static Cyvoto.CertManager.UsersAndGroupsInterop;
 
 namespace DeployManager.ViewModels
 {

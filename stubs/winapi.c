@@ -320,11 +320,16 @@ static int enter(const char *server)
     return NERR_Success;
 }
 
-static int enter16(const wchar *servername)
+/* The same for a UTF-16 server name, also checking the information level asked for. */
+static int enter16(const wchar *servername, int level, int expected_level)
 {
     char *server = from16(servername);
     int result = enter(server);
     free(server);
+    if (result == NERR_Success && level != expected_level) {
+        pthread_mutex_unlock(&lock);
+        return ERROR_INVALID_LEVEL;
+    }
     return result;
 }
 
@@ -344,12 +349,9 @@ static void set_counts(int count, int *entriesread, int *totalentries, int *resu
 int NetUserEnum(const wchar *servername, int level, int filter, void **buffer, int prefmaxlen,
                 int *entriesread, int *totalentries, int *resume_handle)
 {
-    int result = enter16(servername);
+    int result = enter16(servername, level, 1);
     if (result != NERR_Success) {
         return result;
-    }
-    if (level != 1) {
-        return leave(ERROR_INVALID_LEVEL);
     }
     size_t bytes = 0;
     for (int i = 0; i < user_count; i++) {
@@ -371,12 +373,9 @@ int NetUserEnum(const wchar *servername, int level, int filter, void **buffer, i
 static int group_enum(const wchar *servername, int global, int level, void **buffer,
                       int *entriesread, int *totalentries, int *resume_handle)
 {
-    int result = enter16(servername);
+    int result = enter16(servername, level, 1);
     if (result != NERR_Success) {
         return result;
-    }
-    if (level != 1) {
-        return leave(ERROR_INVALID_LEVEL);
     }
     int count = 0;
     size_t bytes = 0;
@@ -416,12 +415,9 @@ int NetGroupEnum(const wchar *servername, int level, void **buffer, int prefmaxl
 static int group_members(const wchar *servername, const wchar *groupname, int global, int level,
                          void **buffer, int *entriesread, int *totalentries, int *resume_handle)
 {
-    int result = enter16(servername);
+    int result = enter16(servername, level, global ? 1 : 3);
     if (result != NERR_Success) {
         return result;
-    }
-    if (level != (global ? 1 : 3)) {
-        return leave(ERROR_INVALID_LEVEL);
     }
     char *name = from16(groupname);
     group_t *g = name != NULL ? find_group(name, global) : NULL;

@@ -15,7 +15,8 @@ namespace Cyvoto.CertManager
         const string SslStoreName = "My";
 
         /// <summary>
-        /// Empty when there is no server manager (no IIS, or not elevated).
+        /// Empty when there is no server manager (no IIS, or not elevated) or when reading the
+        /// pools is refused; never throws, as the principal picker calls it outside its try.
         /// </summary>
         public static IEnumerable<string> GetAppPoolsIdentities()
         {
@@ -25,12 +26,19 @@ namespace Cyvoto.CertManager
             {
                 return names;
             }
-            foreach (dynamic pool in serverManager.ApplicationPools)
+            try
             {
-                if ((int)pool.ProcessModel.IdentityType == (int)IISAdmin.ProcessModelIdentityType.ApplicationPoolIdentity)
+                foreach (dynamic pool in serverManager.ApplicationPools)
                 {
-                    names.Add((string)pool.Name);
+                    if ((int)pool.ProcessModel.IdentityType == (int)IISAdmin.ProcessModelIdentityType.ApplicationPoolIdentity)
+                    {
+                        names.Add((string)pool.Name);
+                    }
                 }
+            }
+            catch (Exception)
+            {
+                names.Clear();
             }
             return names;
         }

@@ -724,3 +724,13 @@ int Process32Next(snapshot_t *hSnapshot, PROCESSENTRY32 *lppe)
 {
     return next_process(hSnapshot, lppe);
 }
+
+/* The only handle handed out here is a snapshot. */
+int CloseHandle(snapshot_t *hObject)
+{
+    if (hObject != NULL) {
+        free(hObject->entries);
+        free(hObject);
+    }
+    return 1;
+}

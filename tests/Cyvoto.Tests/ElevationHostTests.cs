@@ -53,6 +53,30 @@ namespace Cyvoto.Tests
 
             Assert.Equal(fault.Message, _client.Invoke(s => s.GetFullName(null, "no-such-account")));
         }
+
+        [Fact]
+        public void AListenThatCannotOpenThrowsAndALaterListenOpens()
+        {
+            // The port is held by another listener, so the first Listen cannot open.
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var address = new Uri("net.tcp://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/ElevationHost");
+            var server = new WCFServerSide(typeof(IAdministrativeActions), typeof(AdministrativeActions), false);
+            try
+            {
+                Assert.ThrowsAny<Exception>(() => server.Listen(address, address));
+
+                listener.Stop();
+                server.Listen(address, address);
+                var client = new WCFClientSide<IAdministrativeActions>(false) { Address = address };
+                client.InvokeRethrow(s => s.GetAllUsers(null));
+            }
+            finally
+            {
+                listener.Stop();
+                server.Close();
+            }
+        }
     }
 
     public class WCFClientSideTests

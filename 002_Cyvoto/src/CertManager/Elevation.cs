@@ -100,9 +100,11 @@ namespace Cyvoto.CertManager
                     Verb = "runas",
                     Arguments = arguments
                 });
-                // Waits with no timeout; if the helper never sets the event, this call blocks
-                // forever.
-                mre.WaitOne();
+                // Waits until the helper sets the event, and gives up if the helper exits first.
+                while (!mre.WaitOne(100))
+                {
+                    if (ElevatedProcess.HasExited) return false;
+                }
                 OnElevationChanged();
 
                 return true;
@@ -130,7 +132,10 @@ namespace Cyvoto.CertManager
                 {
                     Verb = "runas"
                 });
-                mre.WaitOne();
+                while (!mre.WaitOne(100))
+                {
+                    if (ElevatedProcess.HasExited) return false;
+                }
                 OnElevationChanged();
 
                 return true;

@@ -46,6 +46,9 @@ namespace Cyvoto.CertManager
         [DllImport("kernel32", SetLastError = true, CharSet = CharSet.Auto)]
         private static extern IntPtr CreateToolhelp32Snapshot([In]uint dwFlags, [In]uint th32ProcessID);
 
+        [DllImport("kernel32", SetLastError = true)]
+        private static extern bool CloseHandle([In]IntPtr hObject);
+
         private const int MAX_PATH = 260;
 
         /// <summary>
@@ -58,20 +61,27 @@ namespace Cyvoto.CertManager
             IntPtr hSnapshot = CreateToolhelp32Snapshot(TH32CS_SNAPPROCESS, 0);
             bool retval = false;
 
-            if (!Process32First(hSnapshot, pe32))
+            try
             {
-                int errCode = Marshal.GetLastWin32Error();
-                throw new Win32Exception(errCode);
+                if (!Process32First(hSnapshot, pe32))
+                {
+                    int errCode = Marshal.GetLastWin32Error();
+                    throw new Win32Exception(errCode);
+                }
+
+                while (!(retval = (pe32.th32ProcessID == id)) && Process32Next(hSnapshot, pe32));
+
+
+                if (retval)
+                {
+                    return pe32.th32ParentProcessID;
+                }
+                return 0;
             }
-
-            while (!(retval = (pe32.th32ProcessID == id)) && Process32Next(hSnapshot, pe32));
-
-
-            if (retval)
+            finally
             {
-                return pe32.th32ParentProcessID;
+                CloseHandle(hSnapshot);
             }
-            return 0;
         }
 
     }

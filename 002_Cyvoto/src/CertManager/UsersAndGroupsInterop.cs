@@ -464,8 +464,8 @@ out int parm_err);
             gi.name = groupName;
             gi.comment = comment;
 
-            // The native copy lives in HGlobal memory that the finally block frees, so it is
-            // released whether the call succeeds or throws.
+            // The native copy lives in HGlobal memory that the finally block frees, with the
+            // strings StructureToPtr copies, so it is released whether the call succeeds or throws.
             IntPtr ptrGi = Marshal.AllocHGlobal(Marshal.SizeOf(gi));
             Marshal.StructureToPtr(gi, ptrGi, false);
 
@@ -491,6 +491,7 @@ out int parm_err);
             }
             finally
             {
+                Marshal.DestroyStructure(ptrGi, typeof(GROUP_INFO_1));
                 Marshal.FreeHGlobal(ptrGi);
             }
         }

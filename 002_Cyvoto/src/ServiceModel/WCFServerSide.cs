@@ -34,6 +34,11 @@ namespace Cyvoto.ServiceModel
             catch (Exception ex)
             {
                 Trace.WriteLine(ex.ToString());
+                // A host that did not open is dropped, so the caller learns of it and a later
+                // Listen tries again.
+                if (_host != null) { _host.Abort(); }
+                _host = null;
+                throw;
             }
         }
 

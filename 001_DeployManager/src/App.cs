@@ -9,6 +9,7 @@ using System.Reflection;
 using DeployManager.Views;
 using Cyvoto.CertManager;
 using System.Security.Principal;
+using System.Threading;
 using System.Threading.Tasks;
 using DeployManager.Helpers;
 using DeployManager.ViewModels;
@@ -80,11 +81,19 @@ namespace DeployManager
 
             string error = sb.ToString();
 
-            FatalError dlg = new FatalError();
-            FatalErrorViewModel fatalErrorViewModel = new FatalErrorViewModel(dlg);
-            fatalErrorViewModel.ErrorInfo = error;
-            dlg.DataContext = fatalErrorViewModel;
-            dlg.ShowDialog();
+            // A window needs an STA thread, which the thread that threw may not be, so the dialog
+            // gets one of its own.
+            Thread thread = new Thread(() =>
+            {
+                FatalError dlg = new FatalError();
+                FatalErrorViewModel fatalErrorViewModel = new FatalErrorViewModel(dlg);
+                fatalErrorViewModel.ErrorInfo = error;
+                dlg.DataContext = fatalErrorViewModel;
+                dlg.ShowDialog();
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            thread.Join();
         }
 
         private string GetOSInfo()

@@ -54,8 +54,8 @@ namespace DeployManager.ViewModels
 			Ok = new DelegateCommand(() => { });
 			Cancel = new DelegateCommand(() => { });
 
-			// Order matters: index 0 means local and index 1 means global, and the actions compare
-			// the selection against index 1.
+			// Order matters: index 0 means local and index 1 means global, and creating a group
+			// compares the selection against index 1.
 			CreatePrincipalOptions.AddRange(new[] { "Create local group", "Create global group" });
 			SelectedCreateGroupItem = CreatePrincipalOptions[0];
 
@@ -95,9 +95,7 @@ namespace DeployManager.ViewModels
 				}
 				
 				var localGroups = UsersAndGroupsWrapper.GetAllGroups(false, _serverName);
-				// Only adds the group list when it has more than one entry; a single returned
-				// group is not listed.
-				if(localGroups != null && localGroups.Length > 1)
+				if(localGroups != null && localGroups.Length > 0)
 				{
 					CommonPrincipals.AddRange(
 						localGroups.Select(g => new Principal(PrincipalCategory.LocalGroup, g.name, g.comment)).OrderBy(c => c.Name)
@@ -105,7 +103,7 @@ namespace DeployManager.ViewModels
 				}
 
 				localGroups = UsersAndGroupsWrapper.GetAllGroups(true, _serverName);
-				if(localGroups != null && localGroups.Length > 1)
+				if(localGroups != null && localGroups.Length > 0)
 				{
 					CommonPrincipals.AddRange(
 						localGroups.Select(g => new Principal(PrincipalCategory.GlobalGroup, g.name, g.comment)).OrderBy(c => c.Name)
@@ -410,7 +408,7 @@ namespace DeployManager.ViewModels
 
 			try
 			{
-				var global = SelectedCreateGroupItem == CreatePrincipalOptions[1];
+				var global = SelectedPrincipal.Category == PrincipalCategory.GlobalGroup;
 
 				UsersAndGroupsWrapper.AddMemberToGroup(global, null, SelectedUserToAdd, SelectedPrincipal.Name);
 				PrincipalStatusMessage = string.Format("User {0} was successfully added to Group {1}", SelectedUserToAdd, SelectedPrincipal.Name);
@@ -434,7 +432,7 @@ namespace DeployManager.ViewModels
 			if (mBoxRes != MessageBoxResult.Yes) return;
 			try
 			{
-				var global = SelectedCreateGroupItem == CreatePrincipalOptions[1];
+				var global = SelectedPrincipal.Category == PrincipalCategory.GlobalGroup;
 
 				UsersAndGroupsWrapper.RemoveMemberFromGroup(global, null, SelectedPrincipal.Name, username);
 

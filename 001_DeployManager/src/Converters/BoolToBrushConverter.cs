@@ -10,13 +10,13 @@ namespace DeployManager.Converters
 	/// </summary>
 	public class BoolToBrushConverter : IValueConverter
 	{
-		private Brush _off;
-		private Brush _on;
+		private Brush _trueBrush;
+		private Brush _falseBrush;
 
 		public BoolToBrushConverter()
 		{
-			_off = Brushes.Black;
-			_on = Brushes.Red;
+			_trueBrush = Brushes.Black;
+			_falseBrush = Brushes.Red;
 		}
 
 		public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
@@ -45,11 +45,11 @@ namespace DeployManager.Converters
 			var brushConverter = new BrushConverter();
 			if (split.Length == 1)
 			{
-				_on = (Brush) brushConverter.ConvertFrom(split[0]);
+				_falseBrush = (Brush) brushConverter.ConvertFrom(split[0]);
 				return;
 			}
-			_off = (Brush) brushConverter.ConvertFrom(split[0]);
-			_on = (Brush) brushConverter.ConvertFrom(split[1]);
+			_trueBrush = (Brush) brushConverter.ConvertFrom(split[0]);
+			_falseBrush = (Brush) brushConverter.ConvertFrom(split[1]);
 		}
 
 		/// <summary>
@@ -58,8 +58,8 @@ namespace DeployManager.Converters
 		/// </summary>
 		protected virtual Brush Convert(bool value)
 		{
-			if (value) return _off;
-			return _on;
+			if (value) return _trueBrush;
+			return _falseBrush;
 		}
 
 		public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)

@@ -24,10 +24,10 @@ namespace DeployManager.Helpers
                 var parentProcess = GetParentProcess();
 
                 // Open the ready event we'll signal once we're serving
-                var mutex = EventWaitHandle.OpenExisting("Obnelio-ElevationHost-Started");
+                var ready = EventWaitHandle.OpenExisting("Obnelio-ElevationHost-Started");
 
                 // Begin listening on WCF, signalling the event when we're ready
-                Listen(parentProcess, mutex);
+                Listen(parentProcess, ready);
             }
             catch (Exception exception)
             {

@@ -97,19 +97,19 @@ namespace DeployManager.ViewModels
                     return;
                 }
 
-                var ccb = new CertificateBuilder();
-                ccb.SubjectAlternativeNames.AddRange(GetSubjectAlternativeNames());
+                var builder = new CertificateBuilder();
+                builder.SubjectAlternativeNames.AddRange(GetSubjectAlternativeNames());
 
                 byte[] certificateBlob;
                 // A password of only whitespace counts as none and uses the overload without a
                 // password; a non-blank password is passed with its surrounding spaces kept.
                 if (control.Password.Trim().Length == 0)
-                    certificateBlob = ccb.CreateSelfSignCertificatePfx(
+                    certificateBlob = builder.CreateSelfSignCertificatePfx(
                         X500Name,
                         ValidityStart,
                         ValidityEnd);
                 else
-                    certificateBlob = ccb.CreateSelfSignCertificatePfx(
+                    certificateBlob = builder.CreateSelfSignCertificatePfx(
                         X500Name,
                         ValidityStart,
                         ValidityEnd,
@@ -154,10 +154,10 @@ namespace DeployManager.ViewModels
                     return;
                 }
 
-                var ccb = new CertificateBuilder();
-                ccb.SubjectAlternativeNames.AddRange(GetSubjectAlternativeNames());
+                var builder = new CertificateBuilder();
+                builder.SubjectAlternativeNames.AddRange(GetSubjectAlternativeNames());
                 // No password is passed here, so the PasswordBox plays no part in installing.
-                var certificateBlob = ccb.CreateSelfSignCertificatePfx(
+                var certificateBlob = builder.CreateSelfSignCertificatePfx(
                         X500Name,
                         ValidityStart,
                         ValidityEnd);

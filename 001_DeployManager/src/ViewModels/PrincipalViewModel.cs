@@ -19,7 +19,7 @@ namespace DeployManager.ViewModels
 	/// </summary>
 	public class PrincipalViewModel : ViewModelBase
 	{
-		#region Backing Fileds
+		#region Backing Fields
 		private string _serverName;
 		private string _principalStatusMessage;
 		private DispatcherTimer _eraseStatusMessageTimer;
@@ -73,8 +73,8 @@ namespace DeployManager.ViewModels
 		{
 			CommonPrincipals.Clear();
 
-			var appPoolAccont = IIS7UtilWrapper.GetAppPoolsIdentities();
-			var appPoolPrincipals = appPoolAccont.Select(app => new Principal(PrincipalCategory.ManagedUser,@"IIS AppPool\" + app));
+			var appPoolAccounts = IIS7UtilWrapper.GetAppPoolsIdentities();
+			var appPoolPrincipals = appPoolAccounts.Select(app => new Principal(PrincipalCategory.ManagedUser,@"IIS AppPool\" + app));
 			CommonPrincipals.AddRange(appPoolPrincipals);
 
 			CommonPrincipals.Add(new Principal(PrincipalCategory.BuiltinUser, @"NT AUTHORITY\Local Service"));
@@ -102,11 +102,11 @@ namespace DeployManager.ViewModels
 					);
 				}
 
-				localGroups = UsersAndGroupsWrapper.GetAllGroups(true, _serverName);
-				if(localGroups != null && localGroups.Length > 0)
+				var globalGroups = UsersAndGroupsWrapper.GetAllGroups(true, _serverName);
+				if(globalGroups != null && globalGroups.Length > 0)
 				{
 					CommonPrincipals.AddRange(
-						localGroups.Select(g => new Principal(PrincipalCategory.GlobalGroup, g.name, g.comment)).OrderBy(c => c.Name)
+						globalGroups.Select(g => new Principal(PrincipalCategory.GlobalGroup, g.name, g.comment)).OrderBy(c => c.Name)
 					);
 				}
 
@@ -297,10 +297,10 @@ namespace DeployManager.ViewModels
 				{
 					if (SelectedPrincipal.Category == PrincipalCategory.LocalGroup || SelectedPrincipal.Category == PrincipalCategory.GlobalGroup)
 					{
-						var localGroupUsers = UsersAndGroupsWrapper.GetUsersInGroup(SelectedPrincipal.Category == PrincipalCategory.GlobalGroup, null, SelectedPrincipal.Name);
-						if (localGroupUsers != null)
+						var groupUsers = UsersAndGroupsWrapper.GetUsersInGroup(SelectedPrincipal.Category == PrincipalCategory.GlobalGroup, null, SelectedPrincipal.Name);
+						if (groupUsers != null)
 						{
-							SelectedGroupUsers.AddRange(localGroupUsers);
+							SelectedGroupUsers.AddRange(groupUsers);
 						}
 					}
 				}

@@ -122,11 +122,11 @@ namespace DeployManager.ViewModels
 		private void SortAction(string ColumnName)
 		{
 			/* if sorting column are the same toggle the sort direction */
-			var func = false;
+			var descending = false;
 			if (_CurrentSortColumnName == ColumnName)
 			{
 				_CurrentSortColumnName = string.Empty;
-				func = true;
+				descending = true;
 			}
 			else
 				_CurrentSortColumnName = ColumnName;
@@ -159,7 +159,7 @@ namespace DeployManager.ViewModels
 			}
 
 			SingleCertificateViewModel[] newSortedList;
-			if (func)
+			if (descending)
 			{
 				newSortedList = Certificates.OrderByDescending(sorter).ToArray();
 			}

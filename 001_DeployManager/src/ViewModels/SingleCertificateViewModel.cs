@@ -135,14 +135,14 @@ namespace DeployManager.ViewModels
             var extension = from e in  Current.Extensions.OfType<X509Extension>()
                             where string.Compare(e.Oid.FriendlyName, extensionFriendlyName, true) == 0
                             select e;
-            X509Extension san = extension.FirstOrDefault();
-            if (san == null)
+            X509Extension found = extension.FirstOrDefault();
+            if (found == null)
             {
                 return string.Empty;
             }
             // Multi-line formatting leaves trailing line breaks and spaces, which are trimmed for
             // display.
-            return san.Format(true).Trim(new char[] { '\r', '\n', ' ' });
+            return found.Format(true).Trim(new char[] { '\r', '\n', ' ' });
         }
 
         public ObservableCollection<CertificateExtensionPair> ExtensionPairs { get; private set; }

@@ -93,9 +93,9 @@ namespace Cyvoto.CertManager
                 // the launch so a signal sent early is not missed.
                 EventWaitHandle mre = new EventWaitHandle(false, EventResetMode.ManualReset, "Obnelio-ElevationHost-Started");
 
-                var fileName1 = Assembly.GetEntryAssembly().CodeBase;
+                var fileName = Assembly.GetEntryAssembly().CodeBase;
                 var arguments = "server";
-                ElevatedProcess = Process.Start(new ProcessStartInfo(fileName1)
+                ElevatedProcess = Process.Start(new ProcessStartInfo(fileName)
                 {
                     Verb = "runas",
                     Arguments = arguments

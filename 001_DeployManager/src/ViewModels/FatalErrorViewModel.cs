@@ -49,8 +49,8 @@ namespace DeployManager.ViewModels
         {
             try
             {
-                Clipboard.SetData(DataFormats.Text, (string)ErrorInfo);
-                Clipboard.SetData(DataFormats.UnicodeText, (string)ErrorInfo);
+                Clipboard.SetData(DataFormats.Text, ErrorInfo);
+                Clipboard.SetData(DataFormats.UnicodeText, ErrorInfo);
             }
             catch (Exception)
             {

@@ -116,7 +116,7 @@ namespace DeployManager.ViewModels
 		public override System.Windows.Style SelectStyle(object item, System.Windows.DependencyObject container)
 		{
 			if (item is SeparatorViewModel)
-				return (System.Windows.Style)((System.Windows.FrameworkElement)(object)container).FindResource("separatorStyle");
+				return (System.Windows.Style)((System.Windows.FrameworkElement)container).FindResource("separatorStyle");
 
 			// Returning null leaves non-separator items with their default style.
 			return null;

@@ -754,11 +754,11 @@ namespace DeployManager.ViewModels
         #endregion
 
         /// <summary>
-        /// Adding is allowed only when there is text and a non-zero name type.
+        /// Adding is allowed only when there is text and a name type other than None.
         /// </summary>
         private void Update_CanAddSAN()
         {
-            if (string.IsNullOrEmpty(SANToAdd) || CurrentSANType == 0)
+            if (string.IsNullOrEmpty(SANToAdd) || CurrentSANType == AlternateNameType.None)
                 CanAddSAN = false;
             else
                 CanAddSAN = true;

@@ -22,7 +22,7 @@ namespace Cyvoto.ServiceModel
         {
             get
             {
-                return _address.Uri as Uri;
+                return _address.Uri;
             }
             set
             {

@@ -65,11 +65,9 @@ namespace DeployManager
             sb.Append("\r\n");
 
             // Non-Exception objects contribute no text to the report.
-            string description = (e.ExceptionObject != null) ? e.ExceptionObject.ToString() : String.Empty;
             Exception ex = e.ExceptionObject as Exception;
             if (ex != null)
             {
-                string message = ex.Message;
                 sb.Append(ex.ToString());
                 while (ex.InnerException != null)
                 {
@@ -106,9 +104,8 @@ namespace DeployManager
             Assembly assem = Assembly.GetExecutingAssembly();
             System.Reflection.AssemblyName assemName = assem.GetName();
             string version = assemName.Version.ToString();
-            string v = version;
             // A specific build number gets a release label appended; others show the bare version.
-            switch (v)
+            switch (version)
             {
                 case "1.0.0.108":
                     return version + " [alpha 8]";

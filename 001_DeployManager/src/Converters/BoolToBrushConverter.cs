@@ -27,9 +27,7 @@ namespace DeployManager.Converters
 			}
 
 			GetColors(parameter);
-			var bValue = (bool) value;
-
-			return Convert(bValue);
+			return Convert((bool) value);
 		}
 
 		/// <summary>

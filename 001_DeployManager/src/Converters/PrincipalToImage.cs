@@ -49,8 +49,7 @@ namespace DeployManager.Converters
 
 			}
 
-			BitmapImage bitmapImage = ImageHelper.GetBitmapImage(imageSource, imageSize);
-			return bitmapImage;
+			return ImageHelper.GetBitmapImage(imageSource, imageSize);
 		}
 
 		public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)

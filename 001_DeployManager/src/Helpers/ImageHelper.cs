@@ -29,8 +29,7 @@ namespace DeployManager.Helpers
 			image.Width = width;
 			image.Stretch = Stretch.Uniform;
 
-			var bitmap = GetBitmapImage(resourceName, width);
-			image.Source = bitmap;
+			image.Source = GetBitmapImage(resourceName, width);
 
 			return image;
 		}

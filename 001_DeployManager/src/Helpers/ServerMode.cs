@@ -39,8 +39,7 @@ namespace DeployManager.Helpers
         private static Process GetParentProcess()
         {   // Find out what the parent process id is, then return the process object.
             int parentPid = ProcessHelper.GetParentProcess(Process.GetCurrentProcess().Id);
-            var parentProcess = Process.GetProcessById(parentPid);
-            return parentProcess;
+            return Process.GetProcessById(parentPid);
         }
 
         /// <summary>

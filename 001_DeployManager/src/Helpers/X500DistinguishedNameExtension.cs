@@ -17,8 +17,7 @@ namespace DeployManager.Helpers
             string[] parts = Name.Name.Split(',');
             // Only the first CN= part is returned; the prefix match is case-sensitive.
             var cnparts = from p in parts let t = p.Trim() where t.StartsWith("CN=") select t.Substring(3);
-            String cn =  cnparts.FirstOrDefault();
-            return cn;
+            return cnparts.FirstOrDefault();
         }
     }
 }

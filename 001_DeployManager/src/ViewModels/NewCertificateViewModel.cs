@@ -243,8 +243,7 @@ namespace DeployManager.ViewModels
         /// </summary>
         private List<Tuple<string, AlternateNameType>> GetSubjectAlternativeNames()
         {
-            var list = SANNames.Select(c => c.GetTuple()).ToList();
-            return list;
+            return SANNames.Select(c => c.GetTuple()).ToList();
         }
 
         /// <summary>
@@ -448,8 +447,7 @@ namespace DeployManager.ViewModels
                 FlagStorage |= X509KeyStorageFlags.PersistKeySet;
             }
 
-            string options = String.Join(", ", items.ToArray());
-            this.FlagOptions = options;
+            this.FlagOptions = String.Join(", ", items.ToArray());
         }
 
         #endregion
@@ -600,8 +598,7 @@ namespace DeployManager.ViewModels
                 items.Add("Disallowed");
             }
 
-            string options = String.Join(", ", items.ToArray());
-            this.StoreNameOptions = options;
+            this.StoreNameOptions = String.Join(", ", items.ToArray());
         }
 
         #endregion
@@ -668,7 +665,7 @@ namespace DeployManager.ViewModels
         {
             try
             {
-                var name = new X500DistinguishedName(X500Name);
+                new X500DistinguishedName(X500Name);
             }
             catch (Exception)
             {

@@ -26,15 +26,13 @@ namespace Cyvoto.CertManager
         {
 
             X509Store store = new X509Store(name, location);
-            X509Certificate2Collection collection = null;
             store.Open(OpenFlags.ReadOnly);
             try
             {
                 // The collection is returned after the store is closed, so it is a copy that
                 // closing does not empty; the caller owns these certificates and can release them
                 // with DisposeCertificates.
-                collection = new X509Certificate2Collection(store.Certificates);
-                return collection;
+                return new X509Certificate2Collection(store.Certificates);
             }
             finally
             {
@@ -323,8 +321,7 @@ namespace Cyvoto.CertManager
                 return null;
             }
 
-            X509Certificate2 certificate = collection[0];
-            return certificate;
+            return collection[0];
         }
 
         public static FileInfo GetCertificateFileInfo(StoreName name, StoreLocation location, X509FindType findType, object value)
@@ -332,10 +329,7 @@ namespace Cyvoto.CertManager
             // A null certificate from a search with no match is passed on to the file lookup
             // unchanged.
             var certificate = GetCertificate(name, location, findType, value);
-            FileInfo filename = null;
-            filename = GetCertificateFileInfo(certificate);
-
-            return filename;
+            return GetCertificateFileInfo(certificate);
         }
 
         public static FileInfo GetCertificateFileInfo(X509Certificate2 certificate)
@@ -369,9 +363,8 @@ namespace Cyvoto.CertManager
             // is actually present afterwards.
             FilePermission.AddFileSecurity(file, account, DefaultPermissionOnCertificates,
               DefaultAccessControlTypeOnCertificates);
-            var rechk = FilePermission.RuleExists(file, account, DefaultPermissionOnCertificates,
+            return FilePermission.RuleExists(file, account, DefaultPermissionOnCertificates,
               DefaultAccessControlTypeOnCertificates);
-            return rechk;
         }
 
         public static void RemovePermission(X509Certificate2 certificate, string account)
@@ -390,16 +383,14 @@ namespace Cyvoto.CertManager
         {
             X509Certificate2Collection collection = new X509Certificate2Collection();
             collection.Import(certBlob);
-            X509Certificate2 cert = collection[0];
-            return cert;
+            return collection[0];
         }
 
         private static string GetEncoded(X509Certificate2 cert)
         {
             // SerializedCert keeps store properties alongside the encoded certificate.
             byte[] certData = cert.Export(X509ContentType.SerializedCert);
-            string encoded = Convert.ToBase64String(certData);
-            return encoded;
+            return Convert.ToBase64String(certData);
         }
 
         public static string GetWCFIdentityString(X509Certificate2 cert)
@@ -408,8 +399,7 @@ namespace Cyvoto.CertManager
             // properties, so only the public certificate ends up in the identity string.
             byte[] certData = cert.Export(X509ContentType.Cert);
             X509Certificate2 newcert = ImportFromBlob(certData);
-            var encoded = GetEncoded(newcert);
-            return encoded;
+            return GetEncoded(newcert);
         }
     }
 }

@@ -94,11 +94,10 @@ namespace Cyvoto.CertManager
                 EventWaitHandle mre = new EventWaitHandle(false, EventResetMode.ManualReset, "Obnelio-ElevationHost-Started");
 
                 var fileName = Assembly.GetEntryAssembly().CodeBase;
-                var arguments = "server";
                 ElevatedProcess = Process.Start(new ProcessStartInfo(fileName)
                 {
                     Verb = "runas",
-                    Arguments = arguments
+                    Arguments = "server"
                 });
                 // Waits until the helper sets the event, and gives up if the helper exits first.
                 while (!mre.WaitOne(100))

@@ -60,8 +60,7 @@ namespace Cyvoto.CertManager
                 if (iisadmin == null) { return null; }
 
                 Type serverMgrType = iisadmin.GetType("Microsoft.Web.Administration.ServerManager");
-                object serverMgr = Activator.CreateInstance(serverMgrType);
-                    return serverMgr;
+                return Activator.CreateInstance(serverMgrType);
             }
             catch (Exception)
             {

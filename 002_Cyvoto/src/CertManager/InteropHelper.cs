@@ -22,8 +22,7 @@ namespace Cyvoto.CertManager
                 IntPtr current = pointer;
                 for (int i = 0; i < numberOfStructures; i++)
                 {
-                    T tmp = (T)Marshal.PtrToStructure(current, t);
-                    result[i] = tmp;
+                    result[i] = (T)Marshal.PtrToStructure(current, t);
                     // The stride is the marshalled size, e.g. 16 bytes per entry puts entry 2 at
                     // pointer + 32.
                     current = IntPtr.Add(current, Marshal.SizeOf(t));

@@ -76,8 +76,7 @@ namespace Cyvoto.CertManager
                 return;
             }
 
-            Releaser tmpRel = new Releaser(func);
-            _stack.Push(tmpRel);
+            _stack.Push(new Releaser(func));
         }
 
         public void Push(Releaser rel)

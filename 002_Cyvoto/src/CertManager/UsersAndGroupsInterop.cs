@@ -217,8 +217,7 @@ out int parm_err);
             // A known code yields the member name, e.g. 0x8AC (2220) gives "NERR_GroupNotFound".
             if (Enum.IsDefined(typeof(NetworkErrors), res))
             {
-                var enumName = (NetworkErrors) res;
-                return enumName.ToString();
+                return ((NetworkErrors) res).ToString();
             }
             // Any other code gives lower-case hex, e.g. 1000 gives "Error 0x3e8".
             return "Error 0x" + res.ToString("x");

@@ -76,8 +76,7 @@ namespace Cyvoto.ServiceModel
             {
                 return new NetTcpBinding(SecurityMode.None);
             }
-            var tcp = new NetTcpBinding();
-            return tcp;
+            return new NetTcpBinding();
         }
     }
 }

@@ -44,13 +44,11 @@ namespace Cyvoto.ServiceModel
 
             try
             {
-                T client = default(T);
-
                 Binding binding = WCFBindingHelper.GetBinding(_address.Uri.Scheme, IsSecure);
 
                 using (ChannelFactory<T> factory = new ChannelFactory<T>(binding, _address))
                 {
-                    client = factory.CreateChannel();
+                    T client = factory.CreateChannel();
                     action.Invoke(client);
                 } // current channel is closed and disposed
             }
@@ -70,13 +68,11 @@ namespace Cyvoto.ServiceModel
 
             try
             {
-                T client = default(T);
-
                 Binding binding = WCFBindingHelper.GetBinding(_address.Uri.Scheme, IsSecure);
 
                 using (ChannelFactory<T> factory = new ChannelFactory<T>(binding, _address))
                 {
-                    client = factory.CreateChannel();
+                    T client = factory.CreateChannel();
                     action.Invoke(client);
                 } // current channel is closed and disposed
             }

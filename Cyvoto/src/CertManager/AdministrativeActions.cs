@@ -305,7 +305,7 @@ namespace Cyvoto.CertManager
             }
         }
 
-        #region Availible direcly
+        #region Available directly
 
         public static string GetWCFIdentityString(X509Certificate2 cert)
         {
